@@ -207,7 +207,7 @@ namespace ZalmeVan
                         {
                             switch (msgData.Request.Remove(0, CommCommons.InternalPrefix.Length).TrimEnd(CommCommons.CR_Char))
                             {
-                                case nameof(SyvaZo.IAACommService.IsSingleChannelUser):
+                                case SyvaZo.InternalServices.CommCommons.IsSingleChannelUser:
                                     // True only when this client is the channel's sole user.
                                     bool isSingleUser = _CommToChannel[msgData.ChannelKey].NumOfUsers == 1;
                                     msgData.Reply = $"{isSingleUser}{CommCommons.ReplyEnd}";
