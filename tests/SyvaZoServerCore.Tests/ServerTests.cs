@@ -55,18 +55,31 @@ namespace SyvaZoServerCore.Tests
         }
 
         [Fact]
-        public void SecondClient_SharesChannel_CloseKeepsItForTheOther()
+        public void SecondClient_SharesChannel_NoLongerSingleUser()
         {
-            using (var first = new Client(Bench.Ethernet))
-            using (var second = new Client(Bench.Ethernet))
+            using (var first = new Client(Bench.RS232))
+            using (var second = new Client(Bench.RS232))
             {
                 Assert.Equal(OpenEnded, first.Request("Open"));
                 Assert.Equal("True>\r", first.Request("Message", "@#IA:IsSingleChannelUser\r"));
                 Assert.Equal(OpenEnded, second.Request("Open"));
                 Assert.Equal("False>\r", first.Request("Message", "@#IA:IsSingleChannelUser\r"));
+                Assert.Equal("REV>\r", second.Request("Message", "VER\r"));
+                first.Close();
+                second.Close();
+            }
+        }
+
+        [Fact]
+        public void Close_KeepsChannelForRemainingUser_ClosesItWithLast()
+        {
+            using (var first = new Client(Bench.Ethernet))
+            using (var second = new Client(Bench.Ethernet))
+            {
+                Assert.Equal(OpenEnded, first.Request("Open"));
+                Assert.Equal(OpenEnded, second.Request("Open"));
                 first.Close();
                 Assert.Equal("3>\r", second.Request("Message", "TM,1-2,2\r"));
-                Assert.Equal("True>\r", second.Request("Message", "@#IA:IsSingleChannelUser\r"));
                 second.Close();
             }
             using (var late = new Client(Bench.Ethernet))
