@@ -48,10 +48,10 @@ namespace SyvaZoServerCore.Tests
 
             public string Reply(params string[] frames)
             {
-                foreach (var frame in frames)
+                for (int i = 0; i < frames.Length; i++)
                 {
-                    if (frame != frames[0]) Thread.Sleep(100); // one frame to a read, as the controller sends them
-                    _Peer.Send(Hex(frame));
+                    if (i > 0) Thread.Sleep(100); // one frame to a read, as the controller sends them
+                    _Peer.Send(Hex(frames[i]));
                 }
                 Assert.True(Replies.TryTake(out var reply, 5000));
                 return reply;
