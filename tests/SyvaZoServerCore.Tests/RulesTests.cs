@@ -185,6 +185,8 @@ namespace SyvaZoServerCore.Tests
             {
                 var comm = new Communicator_User1RS232(peer.Replies.Add) { InternalTimeoutMs = 500 };
                 comm.Open(peer.Conn("!@!DUMMY1!@!DUMMY2!@!DUMMY3"));
+                peer.Port.Write(new byte[] { 9 }, 0, 1); // before any request
+                Assert.Equal("CQ==>\r", peer.Reply());
                 comm.Send("AQID");
                 Assert.Equal(new byte[] { 1, 2, 3 }, peer.Read(3));
                 peer.Port.Write(new byte[] { 4, 5, 255 }, 0, 3);

@@ -17,7 +17,9 @@ namespace ZalmeVan.Comms
         #region private_variables
         private readonly SerialPort _Port = new SerialPort();
         private readonly Timer _Timer = new Timer{AutoReset = false};
-        private List<byte> _RxBuffer;
+        private List<byte> _RxBuffer = new List<byte>();
+        private readonly object _RxSyncObj = new object();
+        private readonly Action<string> _OnMsgReceived;
         #endregion
 
         #region usings
@@ -28,7 +30,7 @@ namespace ZalmeVan.Comms
         #region constructor
         public Communicator_User1RS232(Action<string> onMsgReceived)
         {
-            OnMsgReceived = onMsgReceived;
+            OnMsgReceived = _OnMsgReceived = onMsgReceived;
             _Timer.Elapsed += OnTimer;
         }
         #endregion
@@ -43,8 +45,9 @@ namespace ZalmeVan.Comms
             _Port.DataBits = connData.Data.Rs232_DataBits;
             _Port.StopBits = connData.Data.Rs232_StopBit;
             // The handler is added on every Open, so opening twice makes each byte be handled
-            // twice.
+            // twice. A reopen after Close hands replies to the caller again.
             _Port.DataReceived += OnDataReceived;
+            OnMsgReceived = _OnMsgReceived;
             _Port.Open();
         }
 
@@ -84,10 +87,13 @@ namespace ZalmeVan.Comms
             var length = _Port.BytesToRead;
             var bytes = new byte[length];
             _Port.Read(bytes, 0, length);
-            //append bytes to existing bytes
-            foreach (var val in bytes)
+            //append bytes to existing bytes, not while the timer copies them
+            lock (_RxSyncObj)
             {
-                _RxBuffer.Add(val);
+                foreach (var val in bytes)
+                {
+                    _RxBuffer.Add(val);
+                }
             }
 
             //restart timer
@@ -97,10 +103,12 @@ namespace ZalmeVan.Comms
         private void OnTimer(object sender, ElapsedEventArgs e)
         {
             _Timer.Stop();
+            byte[] received;
+            lock (_RxSyncObj) received = _RxBuffer.ToArray();
 
             //if no bytes received within time interval, send an error
             //to the client-side indicating we didn't get a response.
-            if (_RxBuffer.Count == 0)
+            if (received.Length == 0)
             {
                 // A silent port is reported with this error line instead of an empty payload.
                 OnMsgReceived?.Invoke("ERR: User1Timeout>\r");
@@ -108,7 +116,7 @@ namespace ZalmeVan.Comms
             }
 
             //else pass the received bytes on base64 encoded
-            var encodedstring = Convert.ToBase64String(_RxBuffer.ToArray());
+            var encodedstring = Convert.ToBase64String(received);
             OnMsgReceived?.Invoke(encodedstring + ">\r");
         }
         #endregion
