@@ -79,6 +79,9 @@ namespace SyvaZoServerCore.Tests
                 Assert.Equal(OpenEnded, first.Request("Open"));
                 Assert.Equal(OpenEnded, second.Request("Open"));
                 first.Close();
+                using (var stranger = new Client(Bench.Ethernet)) // never opened: its Close is not the channel's
+                    stranger.Send("Close");
+                Thread.Sleep(200);
                 Assert.Equal("3>\r", second.Request("Message", "TM,1-2,2\r"));
                 second.Close();
             }
@@ -91,13 +94,15 @@ namespace SyvaZoServerCore.Tests
         {
             using (var first = new Client(Bench.Ethernet))
             using (var second = new Client(Bench.Ethernet))
+            using (var idle = new Client(Bench.Ethernet))
             {
                 Assert.Equal(OpenEnded, first.Request("Open"));
                 Assert.Equal(OpenEnded, second.Request("Open"));
+                Assert.Equal(OpenEnded, idle.Request("Open"));
                 first.Send("Message", "TM,254-1,2\r", 500); // the stand-in never answers 254
                 Thread.Sleep(100);
                 second.Send("Message", "TM,1-2,2\r");
-                foreach (var client in new[] { first, second })
+                foreach (var client in new[] { first, second, idle })
                 {
                     Assert.StartsWith("!@#FATAL: Timeout (500 ms); Sent: TM,254-1,2;", client.Read());
                     Assert.Equal("", client.Read());

@@ -68,8 +68,8 @@ namespace ZalmeVan
                 try
                 {
                     if (listener == null) throw new Exception("Invalid Listener AsyncState!");
-                    // EndAccept must run before BeginAccept is re-armed; if it throws, the
-                    // listener is not re-armed and no further clients are accepted.
+                    // EndAccept must run before BeginAccept is re-armed; if it throws, the catch
+                    // re-arms the listener, so one failed accept does not stop further clients.
                     var client = new ClientSocketWrapper(listener.EndAccept(ar));
                     client.SetReceiveCallback(OnSyvaZoRequest); // READ request from SyvaZo
                     listener.BeginAccept(OnSyvaZoConnectRequest, listener); // Recurvisely restart listener of new clients
@@ -77,6 +77,7 @@ namespace ZalmeVan
                 catch (Exception e)
                 {
                     LogDebug(nameof(OnSyvaZoConnectRequest) + "()", e.Message);
+                    listener?.BeginAccept(OnSyvaZoConnectRequest, listener);
                 }
             }
         }
@@ -98,12 +99,12 @@ namespace ZalmeVan
                 try
                 {
                     byte[] rcvData = client.GetRecievedData(ar);
-                    // Zero bytes means the peer closed. A client that never opened is simply
-                    // dropped without re-arming; an opened one is routed to the catch so its
-                    // channel use is released.
+                    // Zero bytes means the peer closed. A client that never opened is closed
+                    // without re-arming; an opened one is routed to the catch so its channel use
+                    // is released.
                     if (rcvData.Length == 0)
                     {
-                        if (!_UserIdToOpenMsgData.ContainsKey(client.UserId)) return;
+                        if (!_UserIdToOpenMsgData.ContainsKey(client.UserId)) { client.Close(); return; }
                         throw new Exception("Zero length data: socket received a 'close' command; Indicates a 'dead' client");
                     }
                     // A malformed message makes the SocketMessageData constructor throw
@@ -244,6 +245,9 @@ namespace ZalmeVan
         /// </summary>
         private void OnMessageFromHardware(SocketMessageData msgData)
         {
+            // A user dropped with its channel by an earlier fatal reply was given that reply then.
+            if (msgData.Reply.StartsWith(CommCommons.CommFatalErr) && !_CommToChannel.ContainsKey(msgData.ChannelKey) && !_UserIdToOpenMsgData.ContainsKey(msgData.UserId)) return;
+
             // Log
             if (IsActivateLog)
             {
@@ -264,12 +268,19 @@ namespace ZalmeVan
             msgData.Client.Send(bytes);
 
             // A fatal reply drops the channel key at once, so the next Open for this key creates a
-            // fresh handler.
+            // fresh handler. Every other user of the channel gets the same reply and is closed too.
             if (msgData.Reply.StartsWith(CommCommons.CommFatalErr))
             {
                 LogDebug(nameof(OnMessageFromHardware) + "()", msgData.Reply.TrimEnd('\r') + $"; Removing Channel Key # {msgData.ChannelKey}");
                 _CommToChannel.Remove(msgData.ChannelKey);
                 RemoveClient(msgData, 0);
+                foreach (var user in _UserIdToOpenMsgData.Values.Where(d => d.ChannelKey == msgData.ChannelKey).ToList())
+                {
+                    OnMsgReceived?.Invoke();
+                    user.Client.Send(bytes);
+                    user.Client.Close();
+                    RemoveClient(user, 0);
+                }
             }
         }
 
@@ -280,7 +291,7 @@ namespace ZalmeVan
 
         /// <summary>
         /// Sends a fatal-prefixed reply, e.g. "!@#FATAL: SimNotEnabled&gt;\r", then closes this
-        /// client's use of the channel and its socket.
+        /// client's use of the channel and its socket, where it is one of the channel's users.
         /// </summary>
         private void HandleInternalError(SocketMessageData msgData, string err, string toLog)
         {
@@ -293,12 +304,12 @@ namespace ZalmeVan
         }
         
         /// <summary>
-        /// Does nothing if the channel is gone, so the client record and socket are then left as
-        /// they are.
+        /// Does nothing if the channel is gone or this client never opened it, so the client
+        /// record and socket are then left as they are, and a channel is closed only by its users.
         /// </summary>
         private void CloseConnection(SocketMessageData msgData)
         {
-            if (!_CommToChannel.ContainsKey(msgData.ChannelKey)) return;
+            if (!_CommToChannel.ContainsKey(msgData.ChannelKey) || !_UserIdToOpenMsgData.ContainsKey(msgData.UserId)) return;
             var channel = _CommToChannel[msgData.ChannelKey];
             channel.Close(msgData.UserId);
             // The channel is removed from the map when its user count falls to zero.
