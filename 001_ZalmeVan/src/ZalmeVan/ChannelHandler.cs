@@ -123,6 +123,9 @@ namespace ZalmeVan
         {
             lock (_QueueSyncObj)
             {
+                // A timer restarted for the next request while this elapse waited for the lock
+                // belongs to that request, so this one is ignored.
+                if (_Timer.Enabled) return;
                 // A timeout after the reply was delivered is only logged, not treated as fatal.
                 if (_CurrentMessage.IsHandled)
                 {
@@ -211,9 +214,10 @@ namespace ZalmeVan
                     Thread.Sleep(sleepTimeMs);
 
                     // After the pause an Ethernet channel gets a new communicator opened with the
-                    // first Open request; the old one is not closed here.
+                    // last Open request; the old one is closed first.
                     if (_Communicator is Communicator_Ethernet)
                     {
+                        _Communicator.Close();
                         _Communicator = new Communicator_Ethernet(OnMsgFromHW);
                         _Communicator.Open(_OpenMessage);
                     }
