@@ -122,7 +122,7 @@ namespace SyvaZoServerCore.Tests
         {
             var server = ServerConsole.Running;
             using (var user = new Client(Bench.RS232))
-            using (var admin = new Client("x"))
+            using (var admin = new Client("")) // a shutdown needs no connection data
             {
                 Assert.Equal(OpenEnded, user.Request("Open"));
                 admin.Send("ShutDown");

@@ -27,9 +27,9 @@ namespace ZalmeVan
         {
             Client = client;
 
-            // RemoveEmptyEntries shifts field positions if any field is empty, so the indices
-            // below would read the wrong parts.
-            var split = rawMsg.Split(_CommMessageSeparatorArr, StringSplitOptions.RemoveEmptyEntries);
+            // Empty fields are kept, so each field stays at its index; a shutdown message's
+            // connection data may be empty.
+            var split = rawMsg.Split(_CommMessageSeparatorArr, StringSplitOptions.None);
 
             try
             {
