@@ -91,6 +91,8 @@ namespace SyvaZoServerCore.Tests
                 peer.Comm.Send("TM,1-2,3\r"); // count mismatch
                 peer.Comm.Send("TM,1-256,2\r"); // not a byte
                 peer.Comm.Send("TM,1\r"); // too few tokens
+                peer.Comm.Send("@#BM:TM,1-2,3\r"); // bulk count past its bytes
+                peer.Comm.Send("@#BM:TM,1\r"); // bulk, too few tokens: the next message is not bulk
                 Assert.Equal("0007", peer.Frame("TM,7,1\r"));
             }
         }

@@ -30,8 +30,8 @@ namespace ZalmeVan.Comms
         private static readonly byte[] MsgTypeBMCCode  = {1, 0xD5};
         private static readonly byte[] MsgTypeBMCBCode = {2, 0xBD};
         /// <summary>
-        /// Set by a "@#BM:" message and cleared after the next framed send, so it applies to one
-        /// packet only.
+        /// Set by a "@#BM:" message and cleared at the start of the next Send, so it applies to that
+        /// message's packet only, even when the message is dropped.
         /// </summary>
         private bool _bulkMessageFlag;
         private readonly EthernetWrapper _comm;
@@ -91,6 +91,7 @@ namespace ZalmeVan.Comms
         {
             // Null or empty messages are dropped without sending anything.
             if (string.IsNullOrEmpty(message)) { return; }
+            _bulkMessageFlag = false;
 
             //Handle special case
             if (message.StartsWith("@#"))
@@ -141,6 +142,8 @@ namespace ZalmeVan.Comms
                 {
                     var commandToken = tokens[1].Split(CommCommons.byteSplitter).ToList();
                     int.TryParse(tokenList[2 + i * 3], out int countParsed);
+                    // A declared count past the group's byte tokens drops the whole message.
+                    if (commandToken.Count < countParsed) { return; }
                     var command = new byte[countParsed];
                     for (var j = 0; j < countParsed; j++) { if (!byte.TryParse(commandToken[j], out command[j])) { return; } }
                     msg = CommCommons.Combine(msg, new byte[] {(byte) countParsed});
