@@ -177,6 +177,13 @@ namespace SyvaZoServerCore.Tests
                 Assert.Equal("123>\r", peer.Reply());
                 Assert.Equal("OK>\r", peer.Reply());
                 comm.Close();
+                Thread.Sleep(100);
+                comm.Open(peer.Conn());
+                comm.Send("VER\r");
+                peer.Read(4);
+                peer.Port.Write("REV>");
+                Assert.Equal("REV>\r", peer.Reply());
+                comm.Close();
             }
         }
 

@@ -12,6 +12,7 @@ namespace ZalmeVan.Comms
 		private readonly SerialPort _Port = new SerialPort();
 		private byte[] _PortBuffer;
 		private string _UnFinishedMessage = "";
+		private readonly Action<string> _OnMsgReceived;
 		#endregion
 
 		#region usings
@@ -22,7 +23,7 @@ namespace ZalmeVan.Comms
 		#region constructor
 		public Communicator_RS232(Action<string> onMsgReceived)
 		{
-			OnMsgReceived = onMsgReceived;
+			OnMsgReceived = _OnMsgReceived = onMsgReceived;
 		}
 		#endregion
 
@@ -37,16 +38,20 @@ namespace ZalmeVan.Comms
 			_Port.Parity = connData.Data.Rs232_Parity;
 			_Port.DataBits = connData.Data.Rs232_DataBits;
 			_Port.StopBits = connData.Data.Rs232_StopBit;
+			// A reopen after Close hands replies to the caller again.
+			OnMsgReceived = _OnMsgReceived;
 			_Port.Open();
-			// Clears bytes that were waiting before the open so old data is not read as a reply.
+			// Clears bytes that were waiting before the open, and any reply left part-received
+			// at Close, so old data is not read as a reply.
 			_Port.ReadExisting();
+			_UnFinishedMessage = "";
 			_PortBuffer = new byte[_Port.ReadBufferSize];
 			KickOffRead();
 		}
 		public void Close()
 		{
 			// The callback is dropped first so no reply reaches the caller during or after
-			// closing.
+			// closing; Open restores it.
 			OnMsgReceived = null;
 			_Port.Close();
 		}
