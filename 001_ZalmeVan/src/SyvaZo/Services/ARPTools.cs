@@ -186,7 +186,7 @@ namespace SyvaZo.Services
             // Returned 'System.DllNotFoundException' on Linux
             catch (DllNotFoundException)
             {
-                var pingSender = new System.Net.NetworkInformation.Ping();
+                using var pingSender = new System.Net.NetworkInformation.Ping();
                 var reply = pingSender.Send(deviceIP);
                 return reply.Status == IPStatus.Success;
             }

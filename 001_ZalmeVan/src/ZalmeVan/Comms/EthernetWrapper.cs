@@ -31,7 +31,9 @@ namespace ZalmeVan.Comms
 
 			Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
-			sock.Connect(Server, port);
+			// A socket that fails to connect is closed before the error goes on to the caller.
+			try { sock.Connect(Server, port); }
+			catch { sock.Close(); throw; }
 			SetCommSocket(sock);
 			sock.BeginReceive(_recvBuffer, 0, _recvBuffer.Length, SocketFlags.None, DoReceive, this);
 		}
