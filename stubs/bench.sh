@@ -4,7 +4,7 @@
 # stand-in (stubs/Controller) listening on the peer's address. Serial: two pty pairs (socat), one end
 # of each linked as /dev/<port> and listed under a tmpfs over /sys/class/tty in a private mount
 # namespace, the other end held by the stand-in. Needs root, iproute2 and socat.
-#   stubs/bench.sh dotnet run --project 002_SyvaZoServerCoreConsole
+#   stubs/bench.sh dotnet run --project SyvaZoServerCoreConsole
 # A client in another terminal joins with: ip netns exec syvazo-bench <client>
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
