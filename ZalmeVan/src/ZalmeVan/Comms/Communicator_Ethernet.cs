@@ -45,7 +45,7 @@ namespace ZalmeVan.Comms
         private bool _uploadRecordFlag;
         #endregion
 
-        #region usings
+        #region properties
         public Action<string> OnMsgReceived { get; }
         public int InternalTimeoutMs { get; set; }
         #endregion
@@ -59,7 +59,7 @@ namespace ZalmeVan.Comms
         }
         #endregion
 
-        #region usings
+        #region public_Methods
         public void Open(SocketMessageData connData)
         {
             // Reopening with the same address and port is a no-op, so a repeated Open keeps the
@@ -169,7 +169,6 @@ namespace ZalmeVan.Comms
         /// </summary>
         bool HandleSpecialMessages(string message)
         {
-            #region 1
             if (message.StartsWith("@#FW:"))
             {
                 // Strips the prefix and the final character, so the message must end with one
@@ -178,29 +177,21 @@ namespace ZalmeVan.Comms
                 if (data.StartsWith("@#")) { data = data.Remove(0, "@#".Length); }
                 return _comm.Send(CommCommons.GetBytes(data));
             }
-            #endregion
-            #region 2
             if (message.StartsWith("@#BUP:"))
             {
                 var data = message.Substring("@#BUP:".Length, message.Length - "@#BUP:".Length - 1);
                 return _comm.Send(CommCommons.GetBytes(data));
             }
-            #endregion
-            #region 3
             if (message.StartsWith("@#SBC:"))
             {
                 var data = message.Substring("@#SBC:".Length, message.Length - "@#SBC:".Length - 1);
                 return _comm.Send(CommCommons.Combine(MsgTypeSBC, CommCommons.GetBytesFrom32BitStringArray(data.Split(','))));
             }
-            #endregion
-            #region 4
             if (message.StartsWith("@#SBCB:"))
             {
                 var data = message.Substring("@#SBCB:".Length, message.Length - "@#SBCB:".Length - 1);
                 return _comm.Send(CommCommons.Combine(MsgTypeSBCB, CommCommons.GetBytesFrom32BitStringArray(data.Split(','))));
             }
-            #endregion
-            #region 5
             if (message.StartsWith("@#BMC:"))
             {
                 var data = message.Substring("@#BMC:".Length, message.Length - "@#BMC:".Length - 1);
@@ -219,8 +210,6 @@ namespace ZalmeVan.Comms
                 }
                 return _comm.Send(bmc);
             }
-            #endregion
-            #region 6
             if (message.StartsWith("@#BMCB:"))
             {
                 var data = message.Substring("@#BMCB:".Length, message.Length - "@#BMCB:".Length - 1);
@@ -237,22 +226,17 @@ namespace ZalmeVan.Comms
                 }
                 return _comm.Send(bmc);
             }
-            #endregion
-            #region 7
             if (message.StartsWith("@#BM:"))
             {
                 _bulkMessageFlag = true;
                 return false;
             }
-            #endregion
-            #region 8
             if (message.StartsWith("@#EA:"))
             {
                 // A null terminator is appended after the terminator character is removed.
                 var data = message.Substring("@#EA:".Length, message.Length - "@#EA:".Length - 1) + "\0";
                 return _comm.Send(CommCommons.GetBytes(data));
             }
-            #endregion
             return false;
         }
 

@@ -15,7 +15,7 @@ namespace ZalmeVan.Comms
 		private readonly Action<string> _OnMsgReceived;
 		#endregion
 
-		#region usings
+		#region properties
 		public Action<string> OnMsgReceived { get; private set; }
 		public int InternalTimeoutMs { get; set; }
 		#endregion
@@ -27,7 +27,7 @@ namespace ZalmeVan.Comms
 		}
 		#endregion
 
-		#region usings
+		#region public_Methods
 		public void Open(SocketMessageData connData)
 		{
 			// An already open port is reused, so new settings are only applied after Close.

@@ -22,7 +22,7 @@ namespace ZalmeVan.Comms
         private readonly Action<string> _OnMsgReceived;
         #endregion
 
-        #region usings
+        #region properties
         public Action<string> OnMsgReceived { get; private set; }
         public int InternalTimeoutMs { get; set; } = DefaultWaitForEndMs;
         #endregion
@@ -35,7 +35,7 @@ namespace ZalmeVan.Comms
         }
         #endregion
 
-        #region usings
+        #region public_Methods
         public void Open(SocketMessageData connData)
         {
             ConnectException.ValidateConnectionAvailable(connData.Data);

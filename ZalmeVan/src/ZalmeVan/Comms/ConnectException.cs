@@ -10,7 +10,7 @@ namespace ZalmeVan.Comms
 {
     class ConnectException : Exception
     {
-        #region usings
+        #region properties
         public ConnectResult ConnectResult { get; }
         #endregion
 

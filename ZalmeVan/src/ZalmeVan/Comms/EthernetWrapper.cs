@@ -18,12 +18,12 @@ namespace ZalmeVan.Comms
 		public event Action<byte[]> MsgReceived;
 		#endregion
 
-		#region usings
+		#region properties
 		public string Server { get; private set; }
 		public int    Port   { get; private set; }
 		#endregion
 
-		#region usings
+		#region public_Methods
 		public void Connect(string server, int port)
 		{
 			Port = port;

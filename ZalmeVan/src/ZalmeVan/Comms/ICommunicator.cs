@@ -8,12 +8,12 @@ namespace ZalmeVan.Comms
 	/// </summary>
 	interface ICommunicator
 	{
-		#region usings
+		#region properties
 		Action<string> OnMsgReceived { get; }
 		int InternalTimeoutMs { get; set; }
 		#endregion
 
-		#region usings
+		#region public_Methods
 		void Open(SocketMessageData connData);
 
 		void Send(string message);
