@@ -94,16 +94,16 @@ namespace ZalmeVan.Comms
             _bulkMessageFlag = false;
 
             //Handle special case
-            if (message.StartsWith("@#"))
+            if (message.StartsWith(CommCommons.CANSpecialPrefix))
             {
                 // "@#BM:" returns false here, so it falls through and is framed as a bulk packet
                 // below.
                 if (HandleSpecialMessages(message)) { return; }
-                if (message.StartsWith("@#CT:"))
+                if (message.StartsWith(CommCommons.ContinuousStr))
                 {
                     _handlingCtMsg = true;
                     _continuousReply = "";
-                    message = message.Substring("@#CT:".Length);
+                    message = message.Substring(CommCommons.ContinuousStr.Length);
                 }
             }
 
@@ -169,32 +169,32 @@ namespace ZalmeVan.Comms
         /// </summary>
         bool HandleSpecialMessages(string message)
         {
-            if (message.StartsWith("@#FW:"))
+            if (message.StartsWith(CommCommons.FirmwareStr))
             {
                 // Strips the prefix and the final character, so the message must end with one
                 // terminator character.
-                var data = message.Substring("@#FW:".Length, message.Length - "@#FW:".Length - 1);
-                if (data.StartsWith("@#")) { data = data.Remove(0, "@#".Length); }
+                var data = message.Substring(CommCommons.FirmwareStr.Length, message.Length - CommCommons.FirmwareStr.Length - 1);
+                if (data.StartsWith(CommCommons.CANSpecialPrefix)) { data = data.Remove(0, CommCommons.CANSpecialPrefix.Length); }
                 return _comm.Send(CommCommons.GetBytes(data));
             }
-            if (message.StartsWith("@#BUP:"))
+            if (message.StartsWith(CommCommons.UserProgramBinStr))
             {
-                var data = message.Substring("@#BUP:".Length, message.Length - "@#BUP:".Length - 1);
+                var data = message.Substring(CommCommons.UserProgramBinStr.Length, message.Length - CommCommons.UserProgramBinStr.Length - 1);
                 return _comm.Send(CommCommons.GetBytes(data));
             }
-            if (message.StartsWith("@#SBC:"))
+            if (message.StartsWith(CommCommons.SpecialBulkStr))
             {
-                var data = message.Substring("@#SBC:".Length, message.Length - "@#SBC:".Length - 1);
+                var data = message.Substring(CommCommons.SpecialBulkStr.Length, message.Length - CommCommons.SpecialBulkStr.Length - 1);
                 return _comm.Send(CommCommons.Combine(MsgTypeSBC, CommCommons.GetBytesFrom32BitStringArray(data.Split(','))));
             }
-            if (message.StartsWith("@#SBCB:"))
+            if (message.StartsWith(CommCommons.SpecialBulkBStr))
             {
-                var data = message.Substring("@#SBCB:".Length, message.Length - "@#SBCB:".Length - 1);
+                var data = message.Substring(CommCommons.SpecialBulkBStr.Length, message.Length - CommCommons.SpecialBulkBStr.Length - 1);
                 return _comm.Send(CommCommons.Combine(MsgTypeSBCB, CommCommons.GetBytesFrom32BitStringArray(data.Split(','))));
             }
-            if (message.StartsWith("@#BMC:"))
+            if (message.StartsWith(CommCommons.BulkMessageCNC))
             {
-                var data = message.Substring("@#BMC:".Length, message.Length - "@#BMC:".Length - 1);
+                var data = message.Substring(CommCommons.BulkMessageCNC.Length, message.Length - CommCommons.BulkMessageCNC.Length - 1);
                 var cmds = data.Split(new[] {";"}, StringSplitOptions.RemoveEmptyEntries);
                 var bmc = CommCommons.Combine(MsgTypeBMC);
                 foreach (var rawCmd in cmds)
@@ -210,9 +210,9 @@ namespace ZalmeVan.Comms
                 }
                 return _comm.Send(bmc);
             }
-            if (message.StartsWith("@#BMCB:"))
+            if (message.StartsWith(CommCommons.BulkMessageCNCB))
             {
-                var data = message.Substring("@#BMCB:".Length, message.Length - "@#BMCB:".Length - 1);
+                var data = message.Substring(CommCommons.BulkMessageCNCB.Length, message.Length - CommCommons.BulkMessageCNCB.Length - 1);
                 var cmds = data.Split(new[] {";"}, StringSplitOptions.RemoveEmptyEntries);
                 var bmc = CommCommons.Combine(MsgTypeBMCB);
                 foreach (var rawCmd in cmds)
@@ -226,15 +226,15 @@ namespace ZalmeVan.Comms
                 }
                 return _comm.Send(bmc);
             }
-            if (message.StartsWith("@#BM:"))
+            if (message.StartsWith(CommCommons.BulkMessage))
             {
                 _bulkMessageFlag = true;
                 return false;
             }
-            if (message.StartsWith("@#EA:"))
+            if (message.StartsWith(CommCommons.EthernetASCII))
             {
                 // A null terminator is appended after the terminator character is removed.
-                var data = message.Substring("@#EA:".Length, message.Length - "@#EA:".Length - 1) + "\0";
+                var data = message.Substring(CommCommons.EthernetASCII.Length, message.Length - CommCommons.EthernetASCII.Length - 1) + "\0";
                 return _comm.Send(CommCommons.GetBytes(data));
             }
             return false;
