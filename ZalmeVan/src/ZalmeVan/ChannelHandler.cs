@@ -155,7 +155,7 @@ namespace ZalmeVan
             {
                 // Timeouts of exactly 22000 or 35000 ms give the communicator a 5000 ms internal
                 // timeout; all others get 50 ms.
-                _Communicator.InternalTimeoutMs = (_CurrentMessage.TimeoutMs == 22000 || _CurrentMessage.TimeoutMs == 35000 ? 5000 : 50);
+                _Communicator.InternalTimeoutMs = (_CurrentMessage.TimeoutMs == TimeoutMs.EraseFlash || _CurrentMessage.TimeoutMs == TimeoutMs.SaveToFlash ? 5000 : Communicator_User1RS232.DefaultWaitForEndMs);
                 _Communicator.Send(_CurrentMessage.Request);
             }
             catch (Exception e)
@@ -168,7 +168,7 @@ namespace ZalmeVan
         {
             // Goes through the same path as a hardware fatal reply, so every queued client is
             // closed too.
-            SendReplyToClient("!@#FATAL: " + err + ">\r");
+            SendReplyToClient(CommCommons.CommFatalErr + err + CommCommons.ReplyEnd);
         }
 
         private void SendReplyToClient(string message)
@@ -206,8 +206,8 @@ namespace ZalmeVan
 
                 // Timeouts of exactly 10001 and 10002 ms pause afterwards for 3000 and 8000 ms;
                 // this blocks with the queue lock held.
-                int sleepTimeMs = _CurrentMessage.TimeoutMs == 10_001 ? 3_000 : _CurrentMessage.TimeoutMs == 10_002 ? 8_000 : -1;
-                if (sleepTimeMs > 0 && !_CurrentMessage.Reply.StartsWith("ERR"))
+                int sleepTimeMs = _CurrentMessage.TimeoutMs == TimeoutMs.Reset ? TimeoutMs.AfterResetWait : _CurrentMessage.TimeoutMs == TimeoutMs.ResetMAS02 ? TimeoutMs.AfterResetWaitMAS02 : -1;
+                if (sleepTimeMs > 0 && !_CurrentMessage.Reply.StartsWith(CommCommons.ErrPrefix))
                 {
                     // Simulate a pause in producing the data by the HW. The call to SEND blocks the UI thread until all data is sent to APP
                     // Exclude ERR response as the call blocks UI as well
