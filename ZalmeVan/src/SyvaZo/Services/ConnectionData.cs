@@ -12,7 +12,7 @@ namespace SyvaZo.Services
     {
         #region file and registry connection options
         public string Name { get; set; } = "New Connection";
-        public int ControllerType { get; set; } = -1; // invalid value
+        public int ControllerType { get; set; } = ConnectionDataDefaults.DCD_ControllerType; // invalid value
         #endregion
 
         #region serialization
@@ -74,7 +74,7 @@ namespace SyvaZo.Services
                     // Stored parity text is ignored, and CAN and cable-type settings return as
                     // defaults.
                     ret.Rs232_Parity = Parity.None;
-                    ret.Rs232_DataBits = 8;
+                    ret.Rs232_DataBits = ConnectionDataDefaults.DCD_Rs232_DataBits;
                     ret.Rs232_StopBit = StopBits.One;
                     return ret;
 
@@ -83,7 +83,7 @@ namespace SyvaZo.Services
                     ret.Rs232_PortName = parts[2];
                     ret.Rs232_BaudRate = int.Parse(parts[3]);
                     ret.Rs232_Parity = Parity.None;
-                    ret.Rs232_DataBits = 8;
+                    ret.Rs232_DataBits = ConnectionDataDefaults.DCD_Rs232_DataBits;
                     ret.Rs232_StopBit = StopBits.One;
                     return ret;
 
@@ -171,27 +171,27 @@ namespace SyvaZo.Services
 
         #region RS-232 options
         public string Rs232_PortName { get; set; } = "COM4";
-        public int Rs232_BaudRate { get; set; } = 115200;
+        public int Rs232_BaudRate { get; set; } = ConnectionDataDefaults.DCD_Rs232_BaudRate;
         /// <summary>
         /// 0 is Parity.None.
         /// </summary>
         public Parity Rs232_Parity { get; set; } = 0;
         public StopBits Rs232_StopBit { get; set; } = StopBits.One;
-        public int Rs232_DataBits { get; set; } = 8;
+        public int Rs232_DataBits { get; set; } = ConnectionDataDefaults.DCD_Rs232_DataBits;
         public int Rs232_CableType { get; set; }
         #endregion
 
-        public int CAN_BaudRate { get; set; } = 1000000;
-        public int CAN_SendAddress { get; set; } = 0x40;
-        public int CAN_ReceiveAddress { get; set; } = 0x41;
-        public int CAN_Delay { get; set; } = 6;
-        public int CAN_Channel { get; set; } = 0;
+        public int CAN_BaudRate { get; set; } = ConnectionDataDefaults.DCD_CAN_BaudRate;
+        public int CAN_SendAddress { get; set; } = ConnectionDataDefaults.DCD_CAN_SendAddress;
+        public int CAN_ReceiveAddress { get; set; } = ConnectionDataDefaults.DCD_CAN_ReceiveAddress;
+        public int CAN_Delay { get; set; } = ConnectionDataDefaults.DCD_CAN_Delay;
+        public int CAN_Channel { get; set; } = ConnectionDataDefaults.DCD_CAN_Channel;
 
-        public int ET_Port { get; set; } = 50000;
-        public int ET_IP_1 { get; set; } = 172;
-        public int ET_IP_2 { get; set; } = 1;
-        public int ET_IP_3 { get; set; } = 1;
-        public int ET_IP_4 { get; set; } = 101;
+        public int ET_Port { get; set; } = ConnectionDataDefaults.DCD_ET_Port;
+        public int ET_IP_1 { get; set; } = ConnectionDataDefaults.DCD_IP_1;
+        public int ET_IP_2 { get; set; } = ConnectionDataDefaults.DCD_IP_2;
+        public int ET_IP_3 { get; set; } = ConnectionDataDefaults.DCD_IP_3;
+        public int ET_IP_4 { get; set; } = ConnectionDataDefaults.DCD_IP_4;
         public string ET_IP_Str => $"{ET_IP_1}.{ET_IP_2}.{ET_IP_3}.{ET_IP_4}";
 
 
