@@ -1,5 +1,4 @@
 using System;
-using SyvaZo.InternalServices;
 using SyvaZo.Services;
 
 namespace ZalmeVan
@@ -21,7 +20,7 @@ namespace ZalmeVan
         internal bool IsHandled { get; set; }
         internal string RequestForLog => Request.TrimEnd(CommCommons.CR_Char);
 
-        private static readonly string[] _CommMessageSeparatorArr = { "#@#" }; // Must not exsits in the message
+        private static readonly string[] _CommMessageSeparatorArr = { SyvaZo.InternalServices.CommCommons.CommMsgSprtr }; // Must not exsits in the message
 
         internal SocketMessageData(string rawMsg, ClientSocketWrapper client)
         {

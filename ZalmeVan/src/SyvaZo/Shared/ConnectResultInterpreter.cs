@@ -1,5 +1,3 @@
-using System;
-
 namespace SyvaZo.Shared
 {
     public static class ConnectResultInterpreter

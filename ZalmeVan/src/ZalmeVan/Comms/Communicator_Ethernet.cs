@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using SyvaZo.Services;
 using SyvaZo.Shared;
-using ZalmeVan;
 
 namespace ZalmeVan.Comms
 {

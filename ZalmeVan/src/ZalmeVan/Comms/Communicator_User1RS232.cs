@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Timers;
-using ZalmeVan;
 
 namespace ZalmeVan.Comms
 {

@@ -4,7 +4,6 @@ using System.IO.Ports;
 using System.Net.NetworkInformation;
 using SyvaZo.Services;
 using SyvaZo.Shared;
-using ZalmeVan;
 
 namespace ZalmeVan.Comms
 {
