@@ -225,13 +225,13 @@ namespace ZalmeVan
             }
         }
 
-        private void CloseMsgOnFatal(SocketMessageData msg, string message,HashSet<int> hash)
+        private void CloseMsgOnFatal(SocketMessageData msg, string message,HashSet<int> closed)
         {
             msg.Reply = message;
             _OnMessageReceived(msg);
 
             msg.Client.Close();
-            hash.Add(msg.UserId);
+            closed.Add(msg.UserId);
         }
 
         /// <summary>

@@ -343,10 +343,10 @@ namespace ZalmeVan.Comms
         {
             string replyStr = "";
 
-            var rateStoreLength = 0;
+            var storedLength = 0;
             if (_uploadRecordFlag || _handlingCtMsg)
             {
-                rateStoreLength = messageLength;
+                storedLength = messageLength;
                 // Forcing 999 sends upload and continuous replies to the default branch whatever
                 // their length.
                 messageLength = 999;
@@ -413,7 +413,7 @@ namespace ZalmeVan.Comms
                 }
                 break;
                 default:
-                if (_uploadRecordFlag) { messageLength = rateStoreLength; }
+                if (_uploadRecordFlag) { messageLength = storedLength; }
                 var skipVal = 0;
                 var msg = CommCommons.GetString(recievedMessage);
                 // Skip values are the prefix lengths, for example "RecUploadOK;" is 12 characters.

@@ -59,7 +59,7 @@ namespace ZalmeVan.Comms
             if (lookupResults.Results.Count == 0) { throw new ConnectException(ConnectResult.NoEthernetInterfaces); }
             #endregion
             // Stays true only if no interface was looked at or one matching interface was found.
-            var unexpectedInterface = true;
+            var interfaceReady = true;
             var connectFailureValue = ConnectResult.EthernetInterfaceAbnormal;
             #region subnet check
             var partialAddressString = $"{data.ET_IP_1}.{data.ET_IP_2}.{data.ET_IP_3}";
@@ -68,24 +68,24 @@ namespace ZalmeVan.Comms
                 //ethernet port is raising connection issues, so check status
                 if (result.Ipv4Interface.OperationalStatus != OperationalStatus.Up)
                 {
-                    unexpectedInterface = false;
+                    interfaceReady = false;
                     connectFailureValue = ConnectResult.EthernetInterfaceDisconnected;
                     continue;
                 }
                 //check if any available subnets on any interfaces match the controller's subnet
                 if (!result.DoesIpv4SubnetMatch(partialAddressString)) 
                 {
-                    unexpectedInterface = false;
+                    interfaceReady = false;
                     connectFailureValue = ConnectResult.EthernetInterfaceMismatch; 
                     continue;
                 }
                 //at this point we have an interface ready to go
-                unexpectedInterface = true;
+                interfaceReady = true;
                 break;
             }
             #endregion
             //if no subnets match, fail to connect
-            if (unexpectedInterface == false) { throw new ConnectException(connectFailureValue); }
+            if (interfaceReady == false) { throw new ConnectException(connectFailureValue); }
             //if no controllers with this subnet are available, also fail connection
             var success = ARPTools.PingAddress(System.Net.IPAddress.Parse($"{partialAddressString}.{data.ET_IP_4}"));
             if (!success) { throw new ConnectException(ConnectResult.RequiredConnectionUnavailable); }
